@@ -197,6 +197,18 @@ namespace AlneDex.WindowsServices.QueueReader
 
         #endregion
 
+        #region Constructors
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="QueueReaderService"/> class.
+        /// </summary>
+        public QueueReaderService()
+        {
+            InitializeComponent();
+        }
+
+        #endregion
+
         #region Methods
 
         protected override void ExecuteInternal()
