@@ -429,7 +429,7 @@ namespace AlneDex.WindowsServices.QueueReader
                                 int i = fenlalioReceiverResult.Document.Signatures.Count - 1;
                                 fenlalioReceiverResult.Document.Signatures[i].ValidationError = GetValidationString(detail.SignatureValidation, signatureFile.HasEmbeddedSignature);
                                 fenlalioReceiverResult.Document.Signatures[i].LastValidation = DateTime.UtcNow;
-                                if (fenlalioReceiverResult.Document.Signatures[i].ValidationError.CompareTo("Valid") == 0)
+                                if (fenlalioReceiverResult.Document.Signatures[i].ValidationError.CompareTo(GetValidationString(SignatureHelperValidation.Valid, false)) == 0)
                                 {
                                     fenlalioReceiverResult.Document.Signatures[i].IsFileValid = true;
                                 }
@@ -442,7 +442,7 @@ namespace AlneDex.WindowsServices.QueueReader
                             {
                                 signatureFile.ValidationError = GetValidationString(detail.SignatureValidation, signatureFile.HasEmbeddedSignature);
                                 signatureFile.LastValidation = DateTime.UtcNow;
-                                if (signatureFile.ValidationError.CompareTo("Valid") == 0)
+                                if (signatureFile.ValidationError.CompareTo(GetValidationString(SignatureHelperValidation.Valid, false)) == 0)
                                 {
                                     signatureFile.IsFileValid = true;
                                 }
@@ -842,7 +842,7 @@ namespace AlneDex.WindowsServices.QueueReader
                 int i = doc.Signatures.Count - 1;
                 doc.Signatures[i].ValidationError = GetValidationString(detail.SignatureValidation, signatureFile.HasEmbeddedSignature);
                 doc.Signatures[i].LastValidation = DateTime.UtcNow;
-                if (doc.Signatures[i].ValidationError.CompareTo("Valid") == 0)
+                if (doc.Signatures[i].ValidationError.CompareTo(GetValidationString(SignatureHelperValidation.Valid, false)) == 0)
                 {
                     doc.Signatures[i].IsFileValid = true;
                 }
@@ -855,7 +855,7 @@ namespace AlneDex.WindowsServices.QueueReader
             {
                 signatureFile.ValidationError = GetValidationString(detail.SignatureValidation, signatureFile.HasEmbeddedSignature);
                 signatureFile.LastValidation = DateTime.UtcNow;
-                if (signatureFile.ValidationError.CompareTo("Valid") == 0)
+                if (signatureFile.ValidationError.CompareTo(GetValidationString(SignatureHelperValidation.Valid, false)) == 0)
                 {
                     signatureFile.IsFileValid = true;
                 }
