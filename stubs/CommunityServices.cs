@@ -34,13 +34,10 @@ namespace Fenlalio.CommonLibrary.SOA
         /// <summary>
         /// Initializes a new instance of the <see cref="RequestMessage"/> class.
         /// </summary>
+        /// <param name="info">Who calls; the stand-ins keep no record of it</param>
         protected RequestMessage(RequestMessageInfo info)
         {
-            Info = info;
         }
-
-        /// <summary>Who calls.</summary>
-        public RequestMessageInfo Info { get; private set; }
     }
 }
 
