@@ -22,12 +22,13 @@ namespace AlneDex.Communication.Dispatcher.Client
         {
             bool sent = false;
             string fileName = string.Format("{0}-{1}.xml", IdentifierCode(sender), Guid.NewGuid().ToString("N"));
+            string xml = EntityXmlSerializer.ToXml(entity);
             foreach (CommunicationAddress recipient in recipients)
             {
                 string code = IdentifierCode(recipient);
                 if (!string.IsNullOrEmpty(code))
                 {
-                    System.IO.File.WriteAllText(Path.Combine(CommonSettings.Folder("DispatcherOutbox", code), fileName), EntityXmlSerializer.ToXml(entity));
+                    System.IO.File.WriteAllText(Path.Combine(CommonSettings.Folder("DispatcherOutbox", code), fileName), xml);
                     sent = true;
                 }
             }
