@@ -145,6 +145,8 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
             Write("ProcedureSubmited/PT/noparty.xml", PackageXml(string.Empty, string.Empty));
             Write("FenlalioReceiverReceipt/PT/noparty.xml", E(V + "FenlalioReceipt"));
             string noParty = Tick("FenlalioMessageQueuePath", "PT", "noparty", "Error sending Fenlalio Message: {0}.");
+            // The failure is logged before it is reported.
+            WaitFor(() => Directory.Exists("CommunityServices/Notifications") && Directory.GetFiles("CommunityServices/Notifications").Length == 2);
 
             string[] errors = Directory.GetFiles("CommunityServices/ErrorMessages").OrderBy(f => f).Select(System.IO.File.ReadAllText).ToArray();
             string[] notifications = Directory.GetFiles("CommunityServices/Notifications").OrderBy(f => f).Select(System.IO.File.ReadAllText).ToArray();
@@ -217,8 +219,7 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
 
             _Service.Execute();
             string expected = string.Format(endLine, message.Id);
-            for (int i = 0; i < 300 && !Text().Contains(expected); i++)
-                Thread.Sleep(100);
+            WaitFor(() => Text().Contains(expected));
             Assert.Contains(expected, Text());
             return message.Id;
         }
@@ -228,6 +229,12 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
             _Listener.Flush();
             lock (_Log)
                 return _Log.ToString();
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+                Thread.Sleep(100);
         }
 
         private static void Write(string path, string text)
