@@ -145,8 +145,6 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
             Write("ProcedureSubmited/PT/noparty.xml", PackageXml(string.Empty, string.Empty));
             Write("FenlalioReceiverReceipt/PT/noparty.xml", E(V + "FenlalioReceipt"));
             string noParty = Tick("FenlalioMessageQueuePath", "PT", "noparty", "Error sending Fenlalio Message: {0}.");
-            // The failure is logged before it is reported.
-            WaitFor(() => Directory.Exists("CommunityServices/Notifications") && Directory.GetFiles("CommunityServices/Notifications").Length == 2);
 
             string[] errors = Directory.GetFiles("CommunityServices/ErrorMessages").OrderBy(f => f).Select(System.IO.File.ReadAllText).ToArray();
             string[] notifications = Directory.GetFiles("CommunityServices/Notifications").OrderBy(f => f).Select(System.IO.File.ReadAllText).ToArray();
@@ -221,6 +219,9 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
             string expected = string.Format(endLine, message.Id);
             WaitFor(() => Text().Contains(expected));
             Assert.Contains(expected, Text());
+            // A failure is logged before it is reported: the report must land in this test's folder.
+            if (endLine.StartsWith("Error"))
+                WaitFor(() => Directory.Exists("CommunityServices/Notifications") && Directory.GetFiles("CommunityServices/Notifications").Any(f => System.IO.File.ReadAllText(f).Contains(message.Id)));
             return message.Id;
         }
 
@@ -233,8 +234,18 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
 
         private static void WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 300 && !condition(); i++)
-                Thread.Sleep(100);
+            for (int i = 0; i < 300; i++, Thread.Sleep(100))
+            {
+                try
+                {
+                    if (condition())
+                        return;
+                }
+                catch (IOException)
+                {
+                    // A file that the service is still writing.
+                }
+            }
         }
 
         private static void Write(string path, string text)
