@@ -671,15 +671,16 @@ namespace AlneDex.WindowsServices.QueueReader
                 };
                 package.PackageOwners.AddIfNew(sender);
 
-                Owner rideOwner = new Owner()
-                {
-                    Code = entity.RideUniqueIdentifier,
-                    OwnerType = "Ride"
-                };
                 foreach (var envelope in package.Envelopes)
                 {
                     foreach (var document in envelope.Documents)
                     {
+                        // Each document gets its own owner, so each keeps its own document id.
+                        Owner rideOwner = new Owner()
+                        {
+                            Code = entity.RideUniqueIdentifier,
+                            OwnerType = "Ride"
+                        };
                         rideOwner.DocumentOwnersId = document.Id;
                         document.Owners.Add(rideOwner);
                     }

@@ -69,7 +69,7 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
         [Fact]
         public void PackageMessage_ArchivesPersistsRecordsRideAndDispatches()
         {
-            Write("ProcedureSubmited/PT/pkg.xml", PackageXml("RIDE-1", "BUYER", DocumentXml("F1", "H1", SignatureXml("S1", "H1")), DocumentXml("F2", "H2")));
+            Write("ProcedureSubmited/PT/pkg.xml", PackageXml("RIDE-1", "BUYER", DocumentXml(11, "F1", "H1", SignatureXml("S1", "H1")), DocumentXml(12, "F2", "H2")));
             Write("FenlalioReceiverReceipt/PT/pkg.xml", E(V + "FenlalioReceipt", P("UniqueIdentifier", "R-1")));
             foreach (string upload in new[] { "F1", "F2", "S1" })
                 Write("Repository/" + upload, upload);
@@ -79,7 +79,7 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
             Assert.True(new[] { "F1", "F2", "S1" }.All(key => System.IO.File.Exists("Archive/File/" + key)));
             FenlalioPackage stored = (FenlalioPackage)Read("EntityStore/FenlalioPackage/1.xml");
             Assert.Equal("SELLER/Company", stored.PackageOwners.Single().Code + "/" + stored.PackageOwners.Single().OwnerType);
-            Assert.All(stored.Envelopes[0].Documents, document => Assert.Equal("RIDE-1", document.Owners.Single().Code));
+            Assert.All(stored.Envelopes[0].Documents, document => Assert.Equal("RIDE-1/" + document.Id, document.Owners.Single().Code + "/" + document.Owners.Single().DocumentOwnersId));
             Assert.Equal("1", System.IO.File.ReadAllText("EntityStore/Rides/RIDE-1").Trim());
             Assert.Contains("FenlalioReceiver.QueueReader.FenlalioPackagePersist", System.IO.File.ReadAllText("EntityStore/BusinessTransactions.log"));
 
@@ -288,9 +288,9 @@ namespace AlneDex.WindowsServices.QueueReader.Tests
                 P("DeliverTo", E(V + "FenlalioPackageDestination", P("PartyUniqueIdentifier", party), P("ProcedureProfileId", "P1"))));
         }
 
-        private static string DocumentXml(string fileId, string hash, params string[] signatures)
+        private static string DocumentXml(long id, string fileId, string hash, params string[] signatures)
         {
-            return E(D + "Document", P("FileId", fileId), P("Name", fileId + ".pdf"),
+            return E(D + "Document", P("Id", id.ToString()), P("FileId", fileId), P("Name", fileId + ".pdf"),
                 P("File", E(D + "File", P("Hash", hash), P("Name", fileId + ".pdf"))), P("Signatures", string.Concat(signatures)));
         }
 
