@@ -742,7 +742,7 @@ namespace AlneDex.WindowsServices.QueueReader
                     new ProcessInfo()))
                 {
                     updateRideinstanceBT.Input = new UpdateRideStateBusinessTransactionInput();
-                    updateRideinstanceBT.Input.RideUniqueIdentidier = rideData.RideUniqueIdentifier;
+                    updateRideinstanceBT.Input.RideUniqueIdentifier = rideData.RideUniqueIdentifier;
                     updateRideinstanceBT.Input.FenlalioPackageId = rideData.FenlalioPackageId;
                     updateRideinstanceBT.Execute();
                 }

@@ -106,7 +106,7 @@ namespace AlneDex.Entities.Community.Rides.BusinessTransactions
     public class UpdateRideStateBusinessTransactionInput
     {
         /// <summary>Unique identifier of the ride.</summary>
-        public string RideUniqueIdentidier { get; set; }
+        public string RideUniqueIdentifier { get; set; }
 
         /// <summary>Stored package that the ride received.</summary>
         public long FenlalioPackageId { get; set; }
@@ -135,7 +135,7 @@ namespace AlneDex.Entities.Community.Rides.BusinessTransactions
         /// </summary>
         public override void Execute()
         {
-            AppendLine(CommonSettings.Folder("EntityStore", "Rides"), Input.RideUniqueIdentidier, Input.FenlalioPackageId.ToString());
+            AppendLine(CommonSettings.Folder("EntityStore", "Rides"), Input.RideUniqueIdentifier, Input.FenlalioPackageId.ToString());
             base.Execute();
         }
     }
