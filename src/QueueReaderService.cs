@@ -703,7 +703,7 @@ namespace AlneDex.WindowsServices.QueueReader
                     {
                         DocumentIdentifier = package.PackageReference,
                         DocumentType = package.PackagePurpose.ToString(),
-                        ProcessCodeBuyerSide = ((FenlalioPackageDestination)package.DeliverTo).ProcedureProfileId
+                        ProcessCodeBuyerSide = package.DeliverTo.ProcedureProfileId
                     }
                 ))
                 {
