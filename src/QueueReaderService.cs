@@ -261,7 +261,7 @@ namespace AlneDex.WindowsServices.QueueReader
                     }
                 };
 
-                var responseMessage = adminService.CUDErrorMessage(requestMessage);
+                adminService.CUDErrorMessage(requestMessage);
             }
 
             //Create message to send as system notification
@@ -279,17 +279,14 @@ namespace AlneDex.WindowsServices.QueueReader
                     MessageBody = messageBody.ToString()
 
                 };
-                var responseNotification = administrationServiceClient.SendSystemNotification(requestNotification);
+                administrationServiceClient.SendSystemNotification(requestNotification);
             }
         }
 
         private void DocumentQueue()
         {
-            Message message = null;
-            ClientArchive clientArchive = new ClientArchive();
-
             string error = null;
-            message =
+            Message message =
                 MessageQueueHelper.ReceiveMessage(
                     ConfigurationManager.AppSettings["FenlalioDocumentQueuePath"],
                     TimeToWaitForMessage,
@@ -553,10 +550,8 @@ namespace AlneDex.WindowsServices.QueueReader
 
         private void processFenlalioReceiverQueue()
         {
-            Message message = null;
             string error = null;
-
-            message =
+            Message message =
                 MessageQueueHelper.ReceiveMessage(
                     ConfigurationManager.AppSettings["FenlalioMessageQueuePath"],
                     TimeToWaitForMessage,
@@ -953,7 +948,7 @@ namespace AlneDex.WindowsServices.QueueReader
                 settings.IgnoreComments = true;
 
                 FenlalioPackage fenlalioPackageResult = GetFenlalioPackageFromProcedureFile(procedureItemFile, settings);
-                FenlalioReceipt fenlalioReceiptResult = GetFenlalioReceiptFromReceiptFile(receiptFile, settings);
+                GetFenlalioReceiptFromReceiptFile(receiptFile, settings);
 
                 // Signatures are validated here, unlike for bundle items.
                 result &= ProcessEnvelopes(clientArchive, fenlalioPackageResult, fileHash, true);
